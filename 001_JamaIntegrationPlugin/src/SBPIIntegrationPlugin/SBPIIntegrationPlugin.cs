@@ -92,6 +92,7 @@ namespace SBPIIntegrationPlugin
             string username = (_jsonResult["username"])?.ToString();
             string password = (_jsonResult["password"])?.ToString();
             string accessToken = (_jsonResult["accessToken"])?.ToString();
+            encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
         }
 
         public void GetAuthorisationDetails(String parameters)
@@ -523,7 +524,7 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// This creates an item of the fixed type 33 under currentID. When currentID equals
         /// level1ID the new item is placed at the project root; otherwise it goes under that item.
-        /// The new id is found afterwards, because the response to the POST is never read.
+        /// The new id is found afterwards, in a new listing of currentID.
         /// </summary>
         public void PostNewItem(String parameters)
         {
@@ -551,12 +552,17 @@ namespace SBPIIntegrationPlugin
                 // Create POST data and convert it to a byte array.  
                 Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
 
-                // Writing the body and disposing the stream does not send the request. The server
-                // is reached only when a response is asked for, and none is asked for here, so the
-                // create may never be sent before the listing below runs.
-                using (Stream reqstream = AddUpdateMethodAPI(url + "rest/v1/items", byteArray, "POST").GetRequestStream())
+                // The response is read to its end and closed, so the create is done before the
+                // listing below runs, its connection is given back (Mono keeps it busy until the
+                // body is read), and a refusal throws into the catch.
+                HttpWebRequest request = AddUpdateMethodAPI(url + "rest/v1/items", byteArray, "POST");
+                using (Stream reqstream = request.GetRequestStream())
                 {
                     reqstream.Write(byteArray, 0, byteArray.Length);
+                }
+                using (WebResponse response = request.GetResponse())
+                {
+                    new StreamReader(response.GetResponseStream()).ReadToEnd();
                 }
                 int Folderindex = 0;
                 List<int> TempIoriginalData = new List<int>(); ;
@@ -734,21 +740,26 @@ namespace SBPIIntegrationPlugin
                 // Create PUT data and convert it to a byte array.
                 Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
 
-                // As with the create, no response is requested. The cache is updated as if the PUT
-                // succeeded, and an item missing from the cache throws on localobj.
-                using (Stream reqstream = AddUpdateMethodAPI(url + "rest/v1/items/" + itemID, byteArray, "PUT").GetRequestStream())
+                // As with the create, the response is read to its end and closed; a refusal throws
+                // into the catch. The cache is updated once the PUT succeeded, and an item missing
+                // from the cache throws on localobj.
+                HttpWebRequest request = AddUpdateMethodAPI(url + "rest/v1/items/" + itemID, byteArray, "PUT");
+                using (Stream reqstream = request.GetRequestStream())
                 {
                     reqstream.Write(byteArray, 0, byteArray.Length);
-                    var localobj = Ioriginaldata.Where(data => data.id.ToString() == itemID).FirstOrDefault();
-                    if (localobj.fields.name != title)
-                    {
-                        localobj.fields.name = title;
-                    }
-                    if (localobj.fields.description != description)
-                    {
-                        localobj.fields.description = description;
-                    }
-
+                }
+                using (WebResponse response = request.GetResponse())
+                {
+                    new StreamReader(response.GetResponseStream()).ReadToEnd();
+                }
+                var localobj = Ioriginaldata.Where(data => data.id.ToString() == itemID).FirstOrDefault();
+                if (localobj.fields.name != title)
+                {
+                    localobj.fields.name = title;
+                }
+                if (localobj.fields.description != description)
+                {
+                    localobj.fields.description = description;
                 }
             }
             catch (Exception e)
