@@ -3,6 +3,8 @@
 // and asks every request for the one user and password given at start.
 // Start: mono JamaServer.exe PORT USERNAME PASSWORD [SEED]
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -102,16 +104,14 @@ namespace JamaServer
             JArray items = (JArray)Store["items"];
 
             if (request.HttpMethod == "GET" && resource == "projects" && id == null)
-                body = Page(Store["projects"], 0, int.MaxValue);
+                body = Page(Store["projects"], query);
             else if (request.HttpMethod == "GET" && resource == "itemtypes" && id == null)
-                body = Page(Store["itemtypes"], int.Parse(query["startAt"] ?? "0"), int.Parse(query["maxResults"] ?? "20"));
+                body = Page(Store["itemtypes"], query);
             else if (request.HttpMethod == "GET" && resource == "items" && id == null)
                 body = Page(items.Where(i => (string)i["project"] == query["project"]
-                        && (query["rootOnly"] != "true" || i["location"]["parent"]["item"].Type == JTokenType.Null)),
-                    int.Parse(query["startAt"] ?? "0"), int.Parse(query["maxResults"] ?? "20"));
+                        && (query["rootOnly"] != "true" || i["location"]["parent"]["item"].Type == JTokenType.Null)), query);
             else if (request.HttpMethod == "GET" && resource == "items" && path.Length == 5 && path[4] == "children")
-                body = Page(items.Where(i => (string)i["location"]["parent"]["item"] == id),
-                    int.Parse(query["startAt"] ?? "0"), int.Parse(query["maxResults"] ?? "20"));
+                body = Page(items.Where(i => (string)i["location"]["parent"]["item"] == id), query);
             else if (request.HttpMethod == "GET" && resource == "users" && id != null)
             {
                 JToken user = Store["users"].FirstOrDefault(u => (string)u["id"] == id);
@@ -172,8 +172,10 @@ namespace JamaServer
             return 200;
         }
 
-        static string Page(System.Collections.Generic.IEnumerable<JToken> all, int startAt, int maxResults)
+        /// <summary>One page of a list, from startAt (0 when not given) and at most maxResults (20).</summary>
+        static string Page(IEnumerable<JToken> all, NameValueCollection query)
         {
+            int startAt = int.Parse(query["startAt"] ?? "0"), maxResults = int.Parse(query["maxResults"] ?? "20");
             var list = all.ToList();
             var page = list.Skip(startAt).Take(maxResults).ToList();
             var pageInfo = new JObject { ["startIndex"] = startAt, ["resultCount"] = page.Count, ["totalResults"] = list.Count };
@@ -195,6 +197,9 @@ namespace JamaServer
             {
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                     sent = JObject.Parse(reader.ReadToEnd());
+                // Json.NET reads a missing value, as in {"project": ,...}, as undefined; JSON has none.
+                if (sent.Descendants().Any(t => t.Type == JTokenType.Undefined))
+                    throw new JsonReaderException("A value is missing.");
                 return true;
             }
             catch (JsonException e)

@@ -179,6 +179,10 @@ namespace PluginTests
             }
             Assert.Equal("Tight loop", (string)StoredItem("1002")["fields"]["description"]);
             Assert.Equal(1001, (int)StoredItem("1002")["location"]["parent"]["item"]);
+
+            // A refused update reaches SetError.
+            host.Plugin.PostUpdateItem("{\"itemID\":\"9999\",\"currentID\":\"10\",\"level1ID\":\"10\",\"title\":\"x\",\"description\":\"\"}");
+            Assert.Contains("404", Assert.Single(host.Errors));
         }
 
         [Fact]
