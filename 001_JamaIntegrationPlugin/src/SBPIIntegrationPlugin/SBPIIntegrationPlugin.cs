@@ -552,18 +552,9 @@ namespace SBPIIntegrationPlugin
                 // Create POST data and convert it to a byte array.  
                 Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
 
-                // The response is read to its end and closed, so the create is done before the
-                // listing below runs, its connection is given back (Mono keeps it busy until the
-                // body is read), and a refusal throws into the catch.
-                HttpWebRequest request = AddUpdateMethodAPI(url + "rest/v1/items", byteArray, "POST");
-                using (Stream reqstream = request.GetRequestStream())
-                {
-                    reqstream.Write(byteArray, 0, byteArray.Length);
-                }
-                using (WebResponse response = request.GetResponse())
-                {
-                    new StreamReader(response.GetResponseStream()).ReadToEnd();
-                }
+                // The create is done before the listing below runs, and a refusal throws into the
+                // catch.
+                SendBody(url + "rest/v1/items", byteArray, "POST");
                 int Folderindex = 0;
                 List<int> TempIoriginalData = new List<int>(); ;
                 // These are the ids known before the create. The first id in the new listing that
@@ -740,18 +731,9 @@ namespace SBPIIntegrationPlugin
                 // Create PUT data and convert it to a byte array.
                 Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
 
-                // As with the create, the response is read to its end and closed; a refusal throws
-                // into the catch. The cache is updated once the PUT succeeded, and an item missing
-                // from the cache throws on localobj.
-                HttpWebRequest request = AddUpdateMethodAPI(url + "rest/v1/items/" + itemID, byteArray, "PUT");
-                using (Stream reqstream = request.GetRequestStream())
-                {
-                    reqstream.Write(byteArray, 0, byteArray.Length);
-                }
-                using (WebResponse response = request.GetResponse())
-                {
-                    new StreamReader(response.GetResponseStream()).ReadToEnd();
-                }
+                // As with the create, a refusal throws into the catch. The cache is updated once
+                // the PUT succeeded, and an item missing from the cache throws on localobj.
+                SendBody(url + "rest/v1/items/" + itemID, byteArray, "PUT");
                 var localobj = Ioriginaldata.Where(data => data.id.ToString() == itemID).FirstOrDefault();
                 if (localobj.fields.name != title)
                 {
@@ -798,6 +780,24 @@ namespace SBPIIntegrationPlugin
             catch (Exception ex)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// This writes the body through a request from AddUpdateMethodAPI, then reads the response
+        /// to its end and closes it, so the write is done and its connection is given back (Mono
+        /// keeps it busy until the body is read). A refusal throws a WebException.
+        /// </summary>
+        private static void SendBody(string Url, byte[] datapt, string Method)
+        {
+            HttpWebRequest request = AddUpdateMethodAPI(Url, datapt, Method);
+            using (Stream reqstream = request.GetRequestStream())
+            {
+                reqstream.Write(datapt, 0, datapt.Length);
+            }
+            using (WebResponse response = request.GetResponse())
+            {
+                new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
         }
 
