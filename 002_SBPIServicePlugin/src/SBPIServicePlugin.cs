@@ -67,7 +67,7 @@ namespace SBPIServicePlugin
                 JsonValue myFloat = jsonParameters["myFloat"];
                 JsonValue myString = jsonParameters["myString"];
                 // ToString gives JSON text, so myString appears with its quotes.
-                String results = "Example User SBPI Plugin in C#. DoSomething received a parameter: myNumber" + myNumber.ToString() + ", myFloat = " + myFloat.ToString() + ", myString = " + myString.ToString();
+                String results = "Example User SBPI Plugin in C#. DoSomething received a parameter: myNumber = " + myNumber.ToString() + ", myFloat = " + myFloat.ToString() + ", myString = " + myString.ToString();
                 Result(results);
                 return;
             } else if (method == "DoSomethingToElement"){

@@ -22,7 +22,7 @@ namespace PluginTests
 
             Assert.Empty(errors);
             string result = Assert.Single(results);
-            Assert.Contains("myNumber7", result);
+            Assert.Contains("myNumber = 7", result);
             Assert.Contains("myFloat = 2.5", result);
             Assert.Contains("myString = \"abc\"", result);
         }
