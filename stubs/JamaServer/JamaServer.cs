@@ -68,11 +68,11 @@ namespace JamaServer
                     return;
                 }
                 int status;
-                string body, contentType = "application/json";
+                string body;
                 try
                 {
                     lock (Store)
-                        status = Answer(context.Request, out body, ref contentType);
+                        status = Answer(context.Request, out body);
                 }
                 catch (Exception e)
                 {
@@ -81,14 +81,14 @@ namespace JamaServer
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
                 context.Response.StatusCode = status;
-                context.Response.ContentType = contentType;
+                context.Response.ContentType = "application/json";
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
         }
 
-        int Answer(HttpListenerRequest request, out string body, ref string contentType)
+        int Answer(HttpListenerRequest request, out string body)
         {
             body = Message("Not found");
             if (request.Headers["Authorization"] != authorization)
@@ -121,12 +121,10 @@ namespace JamaServer
             }
             else if (request.HttpMethod == "GET" && resource == "picklistoptions" && id != null)
             {
-                // Read by the plug-in as XML.
                 JToken option = Store["picklistoptions"].FirstOrDefault(o => (string)o["id"] == id);
                 if (option == null)
                     return 404;
-                contentType = "application/xml";
-                body = JsonConvert.DeserializeXNode(new JObject { ["data"] = option }.ToString(), "response").ToString();
+                body = new JObject { ["data"] = option }.ToString(Formatting.None);
             }
             else if (request.HttpMethod == "POST" && resource == "items" && id == null)
             {

@@ -96,6 +96,12 @@ namespace PluginTests
             Open(3, 1001);
             Assert.Equal(new[] { "1004", "1005" }, host.Values("id"));
             Assert.Equal(new[] { "Stall warning", "Trim limits" }, host.Values("name"));
+
+            // Items asked for right after another container's menu are that container's own.
+            host.Plugin.GetMenuList("{\"level\":2,\"currentID\":\"10\"}");
+            host.Properties.Clear();
+            host.Plugin.GetItemList("{\"level\":2,\"currentID\":\"20\"}");
+            Assert.Equal(new[] { "2001" }, host.Values("id"));
             Assert.Empty(host.Errors);
         }
 
@@ -150,14 +156,14 @@ namespace PluginTests
             Configure();
             Open(2, 10);
             host.Properties.Clear();
-            host.Plugin.PostNewItem("{\"title\":\"Yaw damper\",\"description\":\"<p>Damp</p>\",\"level1ID\":\"10\",\"currentID\":\"10\"}");
+            host.Plugin.PostNewItem("{\"title\":\"Yaw damper \u00fc\",\"description\":\"<p>Damp</p>\",\"level1ID\":\"10\",\"currentID\":\"10\"}");
             var atRoot = StoredItem(Assert.Single(host.Values("id")));
-            Assert.Equal("Yaw damper", (string)atRoot["fields"]["name"]);
+            Assert.Equal("Yaw damper \u00fc", (string)atRoot["fields"]["name"]);
             Assert.Equal(33, (int)atRoot["itemType"]);
             Assert.Equal(10, (int)atRoot["location"]["parent"]["project"]);
             Assert.Equal(JTokenType.Null, atRoot["location"]["parent"]["item"].Type);
 
-            Open(3, 1001);
+            // The root was listed last; the new id is still the one made in the folder.
             host.Properties.Clear();
             host.Plugin.PostNewItem("{\"title\":\"Flap limits\",\"description\":\"\",\"level1ID\":\"10\",\"currentID\":\"1001\"}");
             var inFolder = StoredItem(Assert.Single(host.Values("id")));
@@ -171,7 +177,7 @@ namespace PluginTests
         {
             Configure();
             Open(2, 10);
-            foreach (var title in new[] { "Pitch v2", "Pitch v3", "Pitch v4" })
+            foreach (var title in new[] { "Pitch v2", "Pitch v3", "Pitch \u00e9" })
             {
                 host.Plugin.PostUpdateItem("{\"itemID\":\"1002\",\"currentID\":\"1001\",\"level1ID\":\"10\",\"title\":\"" + title + "\",\"description\":\"<b>Tight</b> loop\"}");
                 Assert.Empty(host.Errors);

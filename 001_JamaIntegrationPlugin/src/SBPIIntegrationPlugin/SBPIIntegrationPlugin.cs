@@ -10,8 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using JamaIntegrationPlugin;
-using System.Data;
-using System.Xml;
 using System.Text.RegularExpressions;
 
 namespace SBPIIntegrationPlugin
@@ -43,6 +41,7 @@ namespace SBPIIntegrationPlugin
         Dictionary<String, String> Priority = new Dictionary<string, string>();
         private int CurrentProjectID;
         private bool isMenu, isItem = false;
+        private string dataContainer = "";
 
         public SBPIIntegrationPlugin CreatePlugin()
         {
@@ -308,8 +307,8 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// This emits the full detail row for one item. The project property is skipped, priority
         /// is resolved to its option name, description has its HTML tags removed, and location is
-        /// reduced to the parent's name. Any exception is swallowed, so a partly written row can
-        /// remain.
+        /// reduced to the parent's name. An exception is reported through SetError, and a partly
+        /// written row can remain.
         /// </summary>
         private void GetPropertyforItem(JamaIntegrationPlugin.CommonClasses.ItemsDatum data, int index)
         {
@@ -413,16 +412,16 @@ namespace SBPIIntegrationPlugin
                 }
 
             }
-            catch
+            catch (Exception e)
             {
+                SetError(e.Message);
+                LogMessage(1, e.Message);
             }
         }
 
         /// <summary>
-        /// This asks for one picklist option by id and stores its name. The body is loaded with
-        /// XmlDocument and read through a DataSet, so the name comes from the first row of the
-        /// "data" table. The endpoint must therefore answer in XML here; a JSON body throws in
-        /// LoadXml and only sets an error.
+        /// This asks for one picklist option by id and stores its name, read from the "data" object
+        /// of the JSON answer. A failed request only sets an error.
         /// </summary>
         private void GetPriority(string value)
         {
@@ -437,20 +436,12 @@ namespace SBPIIntegrationPlugin
                     using (Stream stream = _response.GetResponseStream())
                     {
                         string jsonResponse = (new StreamReader(stream)).ReadToEnd();
-                        XmlDocument doc = new XmlDocument();
-                        // A null resolver stops the parser from fetching external DTDs or entities
-                        // named in the response.
-                        doc.XmlResolver = null;
-                        doc.LoadXml(jsonResponse);
-                        XmlReader xmlReader = new XmlNodeReader(doc);
-                        DataSet dataSet = new DataSet();
-                        dataSet.ReadXml(xmlReader);
-                        DataTable _dataTable = dataSet.Tables["data"];
-                        if (_dataTable != null)
+                        JToken name = JObject.Parse(jsonResponse)["data"]?["name"];
+                        if (name != null)
                         {
                             if (!Priority.ContainsKey(value))
                             {
-                                Priority.Add(value, _dataTable.Rows[0]["name"].ToString());
+                                Priority.Add(value, name.ToString());
                             }
                         }
                     }
@@ -524,7 +515,7 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// This creates an item of the fixed type 33 under currentID. When currentID equals
         /// level1ID the new item is placed at the project root; otherwise it goes under that item.
-        /// The new id is found afterwards, in a new listing of currentID.
+        /// The new id is the one that a listing of currentID shows after the create and not before.
         /// </summary>
         public void PostNewItem(String parameters)
         {
@@ -540,9 +531,11 @@ namespace SBPIIntegrationPlugin
                 string currentID = Convert.ToString(_jsonResult["currentID"]);
 
                 string locationData = "{\"parent\": {\"item\": " + currentID + ",\"project\": null}";
+                string listUrl = url + "rest/v1/items/" + currentID + "/children?";
                 if (projectID == currentID)
                 {
                     locationData = "{\"parent\": {\"item\": null,\"project\": " + projectID + "}";
+                    listUrl = url + "rest/v1/items?project=" + currentID + "&rootOnly=true&";
                 }
                 // Title and description go through JsonConvert.ToString, which quotes and escapes
                 // them. The two ids are inserted raw, so they must be numeric text; an empty id
@@ -550,28 +543,19 @@ namespace SBPIIntegrationPlugin
                 string strData = "{\"project\": " + projectID + ",\"itemType\":" + type +
                     ",\"location\": " + locationData + " },\"fields\": {\"name\": " + JsonConvert.ToString(title) + ",\"description\": " + JsonConvert.ToString(description) + "}}";
                 // Create POST data and convert it to a byte array.  
-                Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
+                Byte[] byteArray = Encoding.UTF8.GetBytes(strData);
 
-                // The create is done before the listing below runs, and a refusal throws into the
-                // catch.
-                SendBody(url + "rest/v1/items", byteArray, "POST");
                 int Folderindex = 0;
                 List<int> TempIoriginalData = new List<int>(); ;
-                // These are the ids known before the create. The first id in the new listing that
-                // is not among them is taken as the new item. That is only right if nothing else
-                // was added to the same parent in the meantime.
-                TempIoriginalData.AddRange(Ioriginaldata.Select(x => x.id));
-                List<JamaIntegrationPlugin.CommonClasses.ItemsDatum> Iresponse = new List<JamaIntegrationPlugin.CommonClasses.ItemsDatum>();
-                if (projectID == currentID)
-                {
-                    // GetResponse replaces Ioriginaldata with this listing, so the cache now holds
-                    // only the items of this parent.
-                    Iresponse = GetResponse(url + "rest/v1/items?project=" + currentID + "&rootOnly=true&");
-                }
-                else
-                {
-                    Iresponse = GetResponse(url + "rest/v1/items/" + currentID + "/children?");
-                }
+                // These are the ids under this parent before the create. The first id in the new
+                // listing that is not among them is taken as the new item. That is only right if
+                // nothing else was added to the same parent in the meantime.
+                TempIoriginalData.AddRange(GetResponse(listUrl).Select(x => x.id));
+                // A refusal throws into the catch.
+                SendBody(url + "rest/v1/items", byteArray, "POST");
+                // GetResponse replaces Ioriginaldata with this listing, so the cache now holds
+                // only the items of this parent.
+                List<JamaIntegrationPlugin.CommonClasses.ItemsDatum> Iresponse = GetResponse(listUrl);
 
                 var data = Iresponse.Where(x => !TempIoriginalData.Contains(x.id)).FirstOrDefault();
                 // If no new id is found, data is null and the exception is reported through
@@ -588,18 +572,20 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// Serves both the folder menu and the item list for one container: level 2 reads the
         /// project's root items, any deeper level reads the children of CurrentProjectID. The fetch
-        /// and the user and type rewriting run only while isMenu and isItem are both false, so a
-        /// second call for the same container reuses the list already built and only emits
-        /// different rows.
+        /// and the user and type rewriting run while isMenu and isItem are both false, or when the
+        /// list was built for another container, so a second call for the same container reuses
+        /// the list already built and only emits different rows.
         /// </summary>
         public void UpdateData(int CurrentProjectID, uint level, bool isMenuData)
         {
             // GetMenuList sets isMenu after calling this and GetItemList sets isItem after calling
             // it; once both are set both are cleared. So a menu call followed by an item call for
             // the same container fetches once, and the next pair fetches again. ItemLinked and
-            // ItemUnlinked also clear both flags, and ItemUpdated clears isItem.
-            if (!isMenu && !isItem)
+            // ItemUnlinked also clear both flags, and ItemUpdated clears isItem. dataContainer
+            // names the container that data was built for.
+            if ((!isMenu && !isItem) || dataContainer != level + "/" + CurrentProjectID)
             {
+                dataContainer = level + "/" + CurrentProjectID;
                 List<string> userlist = new List<string>();
                 data = new List<JamaIntegrationPlugin.CommonClasses.ItemsDatum>();
                 if ((level == 2))
@@ -729,7 +715,7 @@ namespace SBPIIntegrationPlugin
                 string strData = "{\"project\": " + projectID + ",\"location\": " + locationData +
                     "},\"fields\": {\"name\": " + JsonConvert.ToString(title) + ",\"description\": " + JsonConvert.ToString(Regex.Replace(description, @"<.*?>", string.Empty)) + "}}";
                 // Create PUT data and convert it to a byte array.
-                Byte[] byteArray = Encoding.ASCII.GetBytes(strData);
+                Byte[] byteArray = Encoding.UTF8.GetBytes(strData);
 
                 // As with the create, a refusal throws into the catch. The cache is updated once
                 // the PUT succeeded, and an item missing from the cache throws on localobj.
@@ -754,8 +740,7 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// This builds a request carrying the Basic credentials from SetConfiguration and sets
         /// ContentLength when there is a body. The caller must write exactly that many bytes to the
-        /// request stream. It returns null on failure, and the caller's GetRequestStream then
-        /// throws.
+        /// request stream. A failure is thrown on to the caller.
         /// </summary>
         public static HttpWebRequest AddUpdateMethodAPI(string Url, byte[] datapt, string Method)
         {
@@ -777,9 +762,9 @@ namespace SBPIIntegrationPlugin
                 _request.UserAgent = "Jama";
                 return _request;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return null;
+                throw;
             }
         }
 
@@ -1089,8 +1074,8 @@ namespace SBPIIntegrationPlugin
         /// <summary>
         /// This pages through results 50 at a time until the server returns an empty page. The url
         /// must end in "?" or "&amp;" because the paging parameters are appended directly. The
-        /// results are stored in Ioriginaldata as well as returned. A failure ends the loop without
-        /// a message and keeps the pages read so far.
+        /// results are stored in Ioriginaldata as well as returned. A failure ends the loop, sets an
+        /// error and keeps the pages read so far.
         /// </summary>
         public List<JamaIntegrationPlugin.CommonClasses.ItemsDatum> GetResponse(string url)
         {
@@ -1115,7 +1100,8 @@ namespace SBPIIntegrationPlugin
 
             catch (Exception e)
             {
-
+                SetError(e.Message);
+                LogMessage(1, e.Message);
             }
             return Ioriginaldata;
         }
