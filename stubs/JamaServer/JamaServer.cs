@@ -112,19 +112,12 @@ namespace JamaServer
                         && (query["rootOnly"] != "true" || i["location"]["parent"]["item"].Type == JTokenType.Null)), query);
             else if (request.HttpMethod == "GET" && resource == "items" && path.Length == 5 && path[4] == "children")
                 body = Page(items.Where(i => (string)i["location"]["parent"]["item"] == id), query);
-            else if (request.HttpMethod == "GET" && resource == "users" && id != null)
+            else if (request.HttpMethod == "GET" && (resource == "users" || resource == "picklistoptions") && id != null)
             {
-                JToken user = Store["users"].FirstOrDefault(u => (string)u["id"] == id);
-                if (user == null)
+                JToken found = Store[resource].FirstOrDefault(u => (string)u["id"] == id);
+                if (found == null)
                     return 404;
-                body = new JObject { ["data"] = user }.ToString(Formatting.None);
-            }
-            else if (request.HttpMethod == "GET" && resource == "picklistoptions" && id != null)
-            {
-                JToken option = Store["picklistoptions"].FirstOrDefault(o => (string)o["id"] == id);
-                if (option == null)
-                    return 404;
-                body = new JObject { ["data"] = option }.ToString(Formatting.None);
+                body = new JObject { ["data"] = found }.ToString(Formatting.None);
             }
             else if (request.HttpMethod == "POST" && resource == "items" && id == null)
             {
