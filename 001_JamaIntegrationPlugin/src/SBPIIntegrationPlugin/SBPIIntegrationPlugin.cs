@@ -583,9 +583,10 @@ namespace SBPIIntegrationPlugin
             // the same container fetches once, and the next pair fetches again. ItemLinked and
             // ItemUnlinked also clear both flags, and ItemUpdated clears isItem. dataContainer
             // names the container that data was built for.
-            if ((!isMenu && !isItem) || dataContainer != level + "/" + CurrentProjectID)
+            string container = level + "/" + CurrentProjectID;
+            if ((!isMenu && !isItem) || dataContainer != container)
             {
-                dataContainer = level + "/" + CurrentProjectID;
+                dataContainer = container;
                 List<string> userlist = new List<string>();
                 data = new List<JamaIntegrationPlugin.CommonClasses.ItemsDatum>();
                 if ((level == 2))
