@@ -52,7 +52,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 string serverName = (_jsonResult["serverName"])?.ToString();
                 string serverProtocol = (_jsonResult["serverProtocol"])?.ToString();
@@ -80,13 +80,13 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
         public void SetAuthorisation(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             string username = (_jsonResult["username"])?.ToString();
             string password = (_jsonResult["password"])?.ToString();
@@ -96,18 +96,18 @@ namespace SBPIIntegrationPlugin
 
         public void GetAuthorisationDetails(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
         }
 
         public void PostOAuthCode(String code)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             SetError("OAuth authorisation failed");
         }
 
         public void RefreshOAuthToken(String refreshToken)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             SetError("OAuth authorisation failed");
         }
 
@@ -115,7 +115,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 JamaIntegrationPlugin.JamaVm.ProjectVm _jResult = null;
 
@@ -177,7 +177,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -186,7 +186,7 @@ namespace SBPIIntegrationPlugin
 
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
 
                 _jsonResult.TryGetValue("currentID", out JToken currentID);
@@ -212,7 +212,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -278,7 +278,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -286,7 +286,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
 
                 _jsonResult.TryGetValue("itemID", out JToken itemID);
@@ -300,7 +300,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -415,7 +415,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -457,7 +457,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 _jsonResult.TryGetValue("itemIDs", out JToken itemIDs);
                 int Folderindex = 0;
@@ -483,7 +483,7 @@ namespace SBPIIntegrationPlugin
 
         public void GetItemNotes(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             _jsonResult.TryGetValue("itemID", out JToken itemID);
             int Folderindex = 0;
@@ -497,7 +497,7 @@ namespace SBPIIntegrationPlugin
 
         public void GetItemDiscussion(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             _jsonResult.TryGetValue("itemID", out JToken itemID);
             int Folderindex = 0;
@@ -521,7 +521,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 string title = Convert.ToString(_jsonResult["title"]);
                 string type = (33).ToString();
@@ -565,7 +565,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -695,7 +695,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 string itemID = Convert.ToString(_jsonResult["itemID"]);
                 string currentID = Convert.ToString(_jsonResult["currentID"]);
@@ -734,7 +734,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -789,7 +789,7 @@ namespace SBPIIntegrationPlugin
 
         public void PostUpdateItemNotes(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             string itemID = Convert.ToString(_jsonResult["itemID"]);
             string notes = Convert.ToString(_jsonResult["notes"]);
@@ -800,7 +800,7 @@ namespace SBPIIntegrationPlugin
         public void PostNewDiscussion(String parameters)
         {
 
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             string itemID = Convert.ToString(_jsonResult["itemID"]);
             string author = Convert.ToString(_jsonResult["author"]);
@@ -811,7 +811,7 @@ namespace SBPIIntegrationPlugin
 
         public void CreateWebEAHyperlink(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             JObject _jsonResult = JObject.Parse(parameters);
             string itemID = Convert.ToString(_jsonResult["itemID"]);
             string webEALink = Convert.ToString(_jsonResult["webEALink"]);
@@ -828,7 +828,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 int Folderindex = 0;
                 AddProperty(Folderindex, "externalType", "Default");
                 AddProperty(Folderindex, "internalType", "UseCase");
@@ -855,7 +855,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
         }
 
@@ -869,7 +869,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 List<string> mapData = new List<string>();
                 int Folderindex = 0;
                 AddProperty(Folderindex, "externalField", "name");
@@ -919,7 +919,7 @@ namespace SBPIIntegrationPlugin
             }
             catch (Exception e)
             {
-                LogMessage(0, e.Message);
+                LogMessage((uint)LogLevel.LOG_FATAL, e.Message);
             }
         }
 
@@ -933,7 +933,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 if (listItemTypes.Count == 0 && url != "")
                 {
                     listItemTypes = getItemTypes(url, encoded);
@@ -958,7 +958,7 @@ namespace SBPIIntegrationPlugin
             }
             catch (Exception e)
             {
-                LogMessage(0, e.Message);
+                LogMessage((uint)LogLevel.LOG_FATAL, e.Message);
             }
         }
 
@@ -970,7 +970,7 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+                LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 int Folderindex = 0;
                 AddProperty(Folderindex, "id", "id");
                 AddProperty(Folderindex, "name", "ID");
@@ -985,7 +985,7 @@ namespace SBPIIntegrationPlugin
             }
             catch (Exception e)
             {
-                LogMessage(0, e.Message);
+                LogMessage((uint)LogLevel.LOG_FATAL, e.Message);
             }
         }
 
@@ -1041,13 +1041,13 @@ namespace SBPIIntegrationPlugin
             }
             catch (Exception e)
             {
-                LogMessage(0, e.Message);
+                LogMessage((uint)LogLevel.LOG_FATAL, e.Message);
             }
         }
 
         public void GetIcon(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             Bitmap icon = JamaIntegrationPlugin.Properties.Resources.jama;
             // The icon must be 20 by 16 pixels. A wrong size is reported, but the image is still
             // sent.
@@ -1069,7 +1069,7 @@ namespace SBPIIntegrationPlugin
 
         public void GenericRequest(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
         }
 
         /// <summary>
@@ -1102,7 +1102,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
             return Ioriginaldata;
         }
@@ -1128,7 +1128,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
                 return null;
             }
         }
@@ -1155,7 +1155,7 @@ namespace SBPIIntegrationPlugin
             catch (Exception e)
             {
                 SetError(e.Message);
-                LogMessage(1, e.Message);
+                LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
             return GetUser;
         }
@@ -1187,7 +1187,7 @@ namespace SBPIIntegrationPlugin
                 catch (Exception e)
                 {
                     SetError(e.Message);
-                    LogMessage(1, e.Message);
+                    LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
                     // it is still null if the first request fails, so this line throws and the
                     // exception leaves the method. After a later failure, the empty list ends the
                     // loop.
@@ -1200,22 +1200,22 @@ namespace SBPIIntegrationPlugin
         }
         public void ItemLinked(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
-            LogMessage(100, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.SEND_TO_EA, MethodInfo.GetCurrentMethod().Name);
             isItem = false;
             isMenu = false; ;
         }
         public void ItemUnlinked(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
-            LogMessage(100, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.SEND_TO_EA, MethodInfo.GetCurrentMethod().Name);
             isItem = false;
             isMenu = false; ;
         }
         public void ItemUpdated(String parameters)
         {
-            LogMessage(5, MethodInfo.GetCurrentMethod().Name);
-            LogMessage(100, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
+            LogMessage((uint)LogLevel.SEND_TO_EA, MethodInfo.GetCurrentMethod().Name);
             isItem = false;
         }
     }
