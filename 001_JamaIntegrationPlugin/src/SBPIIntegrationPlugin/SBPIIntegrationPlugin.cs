@@ -20,23 +20,23 @@ namespace SBPIIntegrationPlugin
 
         List<JamaIntegrationPlugin.CommonClasses.ItemsDatum> data = new List<JamaIntegrationPlugin.CommonClasses.ItemsDatum>();
 
-        List<JamaIntegrationPlugin.CommonClasses.UserField> GetUser = new List<JamaIntegrationPlugin.CommonClasses.UserField>();
+        List<JamaIntegrationPlugin.CommonClasses.UserField> users = new List<JamaIntegrationPlugin.CommonClasses.UserField>();
 
         List<JamaIntegrationPlugin.CommonClasses.ProjectDatum> originaldata = new List<JamaIntegrationPlugin.CommonClasses.ProjectDatum>();
         List<JamaIntegrationPlugin.CommonClasses.ItemTypesDatum> listItemTypes = new List<JamaIntegrationPlugin.CommonClasses.ItemTypesDatum>();
 
         List<JamaIntegrationPlugin.CommonClasses.EAItemTypeWithTechnology> ItemObjectMapping = new List<JamaIntegrationPlugin.CommonClasses.EAItemTypeWithTechnology>();
 
-        private JamaIntegrationPlugin.JamaVm.ItemsVm IR;
-        private JamaIntegrationPlugin.JamaVm.UserResponse UR;
+        private JamaIntegrationPlugin.JamaVm.ItemsVm itemsPage;
+        private JamaIntegrationPlugin.JamaVm.UserResponse userResponse;
         private static string encoded = "";
         private string url = "";
 
-        public event AddPropertyDelegate AddProperty = delegate (int Folderindex, String Data, String DataType) { return; };
-        public event AddBinaryPropertyDelegate AddBinaryProperty = delegate (int Folderindex, byte[] Data, uint Size) { return; };
-        public event SetErrorCodeDelegate SetErrorCode = delegate (uint ErrorCode) { return; };
-        public event SetErrorDelegate SetError = delegate (String Status) { return; };
-        public event LogMessageDelegate LogMessage = delegate (uint uInt, String Data) { return; };
+        public event AddPropertyDelegate AddProperty = delegate (int index, String id, String value) { return; };
+        public event AddBinaryPropertyDelegate AddBinaryProperty = delegate (int index, byte[] data, uint size) { return; };
+        public event SetErrorCodeDelegate SetErrorCode = delegate (uint code) { return; };
+        public event SetErrorDelegate SetError = delegate (String message) { return; };
+        public event LogMessageDelegate LogMessage = delegate (uint level, String message) { return; };
 
         Dictionary<String, String> Priority = new Dictionary<string, string>();
         private int CurrentProjectID;
@@ -593,7 +593,7 @@ namespace SBPIIntegrationPlugin
                 {
                     Ioriginaldata = GetResponse(url + "rest/v1/items?project=" + CurrentProjectID + "&rootOnly=true&");
                     // The user list is collected only at level 2. At deeper levels userlist stays
-                    // empty, and users are looked up only if GetUser is still empty at that point.
+                    // empty, and users are looked up only if the users list is still empty then.
                     foreach (var ioriginal in Ioriginaldata)
                     {
                         // At level 2 the kept items are those whose parent project is the current
@@ -621,13 +621,13 @@ namespace SBPIIntegrationPlugin
                 }
 
                 // Users are fetched once per plugin instance, from the first user list built.
-                // GetUserResponse replaces GetUser, so a creator who first appears in a later
+                // GetUserResponse replaces the users list, so a creator who first appears in a later
                 // project has no entry, and their id is left unmapped.
-                if (!GetUser.Any())
+                if (!users.Any())
                 {
-                    GetUser = GetUserResponse(url + "rest/v1/users", userlist);
+                    users = GetUserResponse(url + "rest/v1/users", userlist);
                 }
-                foreach (var user in GetUser)
+                foreach (var user in users)
                 {
                     // createdBy and modifiedBy arrive as numeric user ids in string form. They are
                     // overwritten in place with the username, so the items in Ioriginaldata change
@@ -743,7 +743,7 @@ namespace SBPIIntegrationPlugin
         /// ContentLength when there is a body. The caller must write exactly that many bytes to the
         /// request stream. A failure is thrown on to the caller.
         /// </summary>
-        public static HttpWebRequest AddUpdateMethodAPI(string Url, byte[] datapt, string Method)
+        public static HttpWebRequest AddUpdateMethodAPI(string Url, byte[] body, string Method)
         {
             try
             {
@@ -759,7 +759,7 @@ namespace SBPIIntegrationPlugin
                 _request.Headers.Add("Authorization", "Basic " + encoded);
                 _request.Method = Method;
                 _request.Referer = (Url);
-                if (datapt.Length != 0) { _request.ContentLength = datapt.Length; }
+                if (body.Length != 0) { _request.ContentLength = body.Length; }
                 _request.UserAgent = "Jama";
                 return _request;
             }
@@ -774,12 +774,12 @@ namespace SBPIIntegrationPlugin
         /// to its end and closes it, so the write is done and its connection is given back (Mono
         /// keeps it busy until the body is read). A refusal throws a WebException.
         /// </summary>
-        private static void SendBody(string Url, byte[] datapt, string Method)
+        private static void SendBody(string Url, byte[] body, string Method)
         {
-            HttpWebRequest request = AddUpdateMethodAPI(Url, datapt, Method);
+            HttpWebRequest request = AddUpdateMethodAPI(Url, body, Method);
             using (Stream reqstream = request.GetRequestStream())
             {
-                reqstream.Write(datapt, 0, datapt.Length);
+                reqstream.Write(body, 0, body.Length);
             }
             using (WebResponse response = request.GetResponse())
             {
@@ -836,16 +836,16 @@ namespace SBPIIntegrationPlugin
                 Folderindex++;
                 for (int i = 0; i < listItemTypes.Count; i++)
                 {
-                    var item1 = listItemTypes.ElementAt(i);
-                    var item = listItemTypes.Where(Objrow => Objrow.Id == item1.Id).FirstOrDefault();
+                    var itemType = listItemTypes.ElementAt(i);
+                    var item = listItemTypes.Where(Objrow => Objrow.Id == itemType.Id).FirstOrDefault();
                     if (item != null)
                     {
-                        var item3 = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
-                        if (item3 != null)
+                        var mapping = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
+                        if (mapping != null)
                         {
                             AddProperty(Folderindex, "externalType", (item.typeKey).ToString());
-                            AddProperty(Folderindex, "internalType", item3.EAType);
-                            AddProperty(Folderindex, "toolbox", item3.EATechnology);
+                            AddProperty(Folderindex, "internalType", mapping.EAType);
+                            AddProperty(Folderindex, "toolbox", mapping.EATechnology);
                             Folderindex++;
                         }
                     }
@@ -942,15 +942,15 @@ namespace SBPIIntegrationPlugin
                 int Folderindex = 0;
                 for (int i = 0; i < listItemTypes.Count; i++)
                 {
-                    var item1 = listItemTypes.ElementAt(i);
-                    var item = listItemTypes.Where(Objrow => Objrow.Id == item1.Id).FirstOrDefault();
+                    var itemType = listItemTypes.ElementAt(i);
+                    var item = listItemTypes.Where(Objrow => Objrow.Id == itemType.Id).FirstOrDefault();
                     if (item != null)
                     {
-                        var item3 = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
-                        if (item3 != null)
+                        var mapping = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
+                        if (mapping != null)
                         {
                             AddProperty(Folderindex, "id", (item.typeKey).ToString());
-                            AddProperty(Folderindex, "name", item3.EAType);
+                            AddProperty(Folderindex, "name", mapping.EAType);
                             Folderindex++;
                         }
                     }
@@ -1091,11 +1091,11 @@ namespace SBPIIntegrationPlugin
                     {
 
                         string responseBody = (sr.ReadToEnd());
-                        IR = JsonConvert.DeserializeObject<JamaIntegrationPlugin.JamaVm.ItemsVm>(responseBody);
+                        itemsPage = JsonConvert.DeserializeObject<JamaIntegrationPlugin.JamaVm.ItemsVm>(responseBody);
                     }
-                    Ioriginaldata.AddRange(IR.data);
+                    Ioriginaldata.AddRange(itemsPage.data);
                     startcount += 50;
-                } while (IR.data.Count > 0);
+                } while (itemsPage.data.Count > 0);
 
             }
 
@@ -1141,15 +1141,15 @@ namespace SBPIIntegrationPlugin
         {
             try
             {
-                GetUser = new List<JamaIntegrationPlugin.CommonClasses.UserField>();
+                users = new List<JamaIntegrationPlugin.CommonClasses.UserField>();
                 foreach (var user in userlist)
                 {
                     using (var sr = GetStreamReader(url + "/" + user))
                     {
 
-                        UR = JsonConvert.DeserializeObject<JamaIntegrationPlugin.JamaVm.UserResponse>(sr.ReadToEnd());
+                        userResponse = JsonConvert.DeserializeObject<JamaIntegrationPlugin.JamaVm.UserResponse>(sr.ReadToEnd());
                     }
-                    GetUser.Add(UR.data);
+                    users.Add(userResponse.data);
                 }
             }
             catch (Exception e)
@@ -1157,7 +1157,7 @@ namespace SBPIIntegrationPlugin
                 SetError(e.Message);
                 LogMessage((uint)LogLevel.LOG_WARNING, e.Message);
             }
-            return GetUser;
+            return users;
         }
 
         /// <summary>
