@@ -319,7 +319,6 @@ namespace SBPIIntegrationPlugin
                     // This dereferences location.parent up front, so an item without a location
                     // throws here and emits nothing.
                     int project = data.location.parent.project;
-                    project.ToString();
 
                     PropertyInfo[] properties = typeof(JamaIntegrationPlugin.CommonClasses.ItemsDatum).GetProperties();
                     if (properties.Count() > 0)
@@ -524,7 +523,7 @@ namespace SBPIIntegrationPlugin
                 LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
                 JObject _jsonResult = JObject.Parse(parameters);
                 string title = Convert.ToString(_jsonResult["title"]);
-                string type = (33).ToString();
+                string type = "33";
                 string stereotype = Convert.ToString(_jsonResult["stereotype"]);
                 string description = Convert.ToString(_jsonResult["description"]);
                 string projectID = Convert.ToString(_jsonResult["level1ID"]);
@@ -546,7 +545,7 @@ namespace SBPIIntegrationPlugin
                 Byte[] byteArray = Encoding.UTF8.GetBytes(strData);
 
                 int Folderindex = 0;
-                List<int> TempIoriginalData = new List<int>(); ;
+                List<int> TempIoriginalData = new List<int>();
                 // These are the ids under this parent before the create. The first id in the new
                 // listing that is not among them is taken as the new item. That is only right if
                 // nothing else was added to the same parent in the meantime.
@@ -589,7 +588,7 @@ namespace SBPIIntegrationPlugin
                 dataContainer = container;
                 List<string> userlist = new List<string>();
                 data = new List<JamaIntegrationPlugin.CommonClasses.ItemsDatum>();
-                if ((level == 2))
+                if (level == 2)
                 {
                     Ioriginaldata = GetResponse(url + "rest/v1/items?project=" + CurrentProjectID + "&rootOnly=true&");
                     // The user list is collected only at level 2. At deeper levels userlist stays
@@ -758,7 +757,7 @@ namespace SBPIIntegrationPlugin
                 _request.Accept = "application/json;";
                 _request.Headers.Add("Authorization", "Basic " + encoded);
                 _request.Method = Method;
-                _request.Referer = (Url);
+                _request.Referer = Url;
                 if (body.Length != 0) { _request.ContentLength = body.Length; }
                 _request.UserAgent = "Jama";
                 return _request;
@@ -843,7 +842,7 @@ namespace SBPIIntegrationPlugin
                         var mapping = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
                         if (mapping != null)
                         {
-                            AddProperty(Folderindex, "externalType", (item.typeKey).ToString());
+                            AddProperty(Folderindex, "externalType", item.typeKey);
                             AddProperty(Folderindex, "internalType", mapping.EAType);
                             AddProperty(Folderindex, "toolbox", mapping.EATechnology);
                             Folderindex++;
@@ -949,7 +948,7 @@ namespace SBPIIntegrationPlugin
                         var mapping = ItemObjectMapping.Where(Objrow => Objrow.typeKey == (item.typeKey)).FirstOrDefault();
                         if (mapping != null)
                         {
-                            AddProperty(Folderindex, "id", (item.typeKey).ToString());
+                            AddProperty(Folderindex, "id", item.typeKey);
                             AddProperty(Folderindex, "name", mapping.EAType);
                             Folderindex++;
                         }
@@ -1053,12 +1052,12 @@ namespace SBPIIntegrationPlugin
             // sent.
             if (icon.Width != 20)
             {
-                SetError(String.Format("Icon is incorrect size. Width should be 20, but is " + icon.Width));
+                SetError("Icon is incorrect size. Width should be 20, but is " + icon.Width);
             }
 
             if (icon.Height != 16)
             {
-                SetError(String.Format("Icon is incorrect size. Width should be 16, but is " + icon.Height));
+                SetError("Icon is incorrect size. Width should be 16, but is " + icon.Height);
             }
 
             MemoryStream ms = new MemoryStream();
@@ -1090,7 +1089,7 @@ namespace SBPIIntegrationPlugin
                     using (var sr = GetStreamReader(url + "startAt=" + startcount + "&maxResults=50"))
                     {
 
-                        string responseBody = (sr.ReadToEnd());
+                        string responseBody = sr.ReadToEnd();
                         itemsPage = JsonConvert.DeserializeObject<JamaIntegrationPlugin.JamaVm.ItemsVm>(responseBody);
                     }
                     Ioriginaldata.AddRange(itemsPage.data);
@@ -1203,14 +1202,14 @@ namespace SBPIIntegrationPlugin
             LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             LogMessage((uint)LogLevel.SEND_TO_EA, MethodInfo.GetCurrentMethod().Name);
             isItem = false;
-            isMenu = false; ;
+            isMenu = false;
         }
         public void ItemUnlinked(String parameters)
         {
             LogMessage((uint)LogLevel.LOG_TRACE, MethodInfo.GetCurrentMethod().Name);
             LogMessage((uint)LogLevel.SEND_TO_EA, MethodInfo.GetCurrentMethod().Name);
             isItem = false;
-            isMenu = false; ;
+            isMenu = false;
         }
         public void ItemUpdated(String parameters)
         {
