@@ -55,10 +55,7 @@ namespace SBPIIntegrationPlugin
 
         void GenericRequest(string parameters);
     }
-}
 
-namespace SBPIIntegrationPlugin
-{
     public delegate void SetErrorDelegate(string message);
 
     /// <summary>
@@ -80,10 +77,7 @@ namespace SBPIIntegrationPlugin
     /// actually meant to be read.
     /// </summary>
     public delegate void AddBinaryPropertyDelegate(int index, Byte[] data, UInt32 size);
-}
 
-namespace SBPIIntegrationPlugin
-{
     /// <summary>
     /// Levels 0 to 5 go from most to least severe. SEND_TO_EA sits far outside that range, so a
     /// plain "level at most N" filter will not catch it.
