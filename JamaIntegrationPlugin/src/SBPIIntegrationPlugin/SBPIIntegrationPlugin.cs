@@ -139,7 +139,6 @@ namespace SBPIIntegrationPlugin
                     {
                         SetError(ex.Message);
                     }
-                    originaldata = new List<JamaIntegrationPlugin.CommonClasses.ProjectDatum>();
                     originaldata = _jResult.data;
                     // Only projects with parent 0 are listed, so they count as the top level. A
                     // failed request leaves _jResult null, and the following line then throws into
