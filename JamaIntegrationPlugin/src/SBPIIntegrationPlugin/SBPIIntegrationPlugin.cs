@@ -141,7 +141,7 @@ namespace SBPIIntegrationPlugin
                     }
                     originaldata = _jResult.data;
                     // Only projects with parent 0 are listed, so they count as the top level. A
-                    // failed request leaves _jResult null, and the following line then throws into
+                    // failed request leaves _jResult null, and the line above then throws into
                     // the outer catch.
                     List<JamaIntegrationPlugin.CommonClasses.ProjectDatum> filterData = originaldata.Where(Objrow => Objrow.parent == 0).ToList();
                     for (int i = 0; i < filterData.Count; i++)
