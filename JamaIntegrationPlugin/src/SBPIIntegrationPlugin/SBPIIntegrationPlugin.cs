@@ -619,8 +619,8 @@ namespace SBPIIntegrationPlugin
                 }
 
                 // Users are fetched once per plugin instance, from the first user list built.
-                // GetUserResponse replaces the users list, so a creator who first appears in a later
-                // project has no entry, and their id is left unmapped.
+                // GetUserResponse replaces the users list, so a creator who first appears in a
+                // later project has no entry, and their id is left unmapped.
                 if (!users.Any())
                 {
                     users = GetUserResponse(url + "rest/v1/users", userlist);
